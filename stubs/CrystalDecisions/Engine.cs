@@ -55,7 +55,6 @@ namespace CrystalDecisions.CrystalReports.Engine
         {
             Database = new Database(File.ReadAllLines(filename).Where(line => line.Trim().Length > 0));
             FilePath = filename;
-            _records = null;
         }
 
         public void PrintToPrinter(int nCopies, bool collated, int startPage, int endPage)
