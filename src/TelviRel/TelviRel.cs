@@ -330,7 +330,7 @@ namespace TelviRel
 
         private void ApplyLogonInfo()
         {
-            if (_document is null || _connectionInfo == null)
+            if (_document is null || _connectionInfo is null)
                 return;
 
             foreach (Table table in _document.Database.Tables)
