@@ -70,7 +70,7 @@ namespace TelviRel
 
         #region CodeGeneratedByDesigner
 
-        private IContainer components;
+        private IContainer components = null;
         private CrystalReportViewer crViewer;
 
         #endregion
