@@ -7,6 +7,8 @@ if ! dpkg -s $packages >/dev/null 2>&1; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y $packages
 fi
+# A server that was killed leaves its socket lock behind, which blocks a start once its pid is reused.
+service postgresql status >/dev/null || rm -f /var/run/postgresql/.s.PGSQL.*.lock
 service postgresql start
 cd /tmp
 su postgres -c psql <<'SQL'
